@@ -50,7 +50,7 @@ namespace MellaTor
                 // Lines stay buffered until Flush, Summary or Close. A crash can lose the latest
                 // lines.
                 output.AutoFlush = false;
-                Log("SESSION", "======= " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " Aldr 1.3.1 =======");
+                Log("SESSION", "======= " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " Aldr " + Plugin.Version + " =======");
                 Log("EXPLANATION", "PATCH_OK means installed, not tested. EVENT means actual gameplay trigger.");
                 logger.LogInfo("Aldr diagnostics: " + FilePath);
             }
@@ -216,7 +216,7 @@ namespace MellaTor
                 try
                 {
                     Patches patches = Harmony.GetPatchInfo(method);
-                    if (patches != null && patches.Prefixes.Concat(patches.Postfixes).Concat(patches.Transpilers).Concat(patches.Finalizers).Any(info => info.owner == "wire.valheim.heimvoxtr")) count++;
+                    if (patches != null && patches.Prefixes.Concat(patches.Postfixes).Concat(patches.Transpilers).Concat(patches.Finalizers).Any(info => info.owner == Plugin.Guid)) count++;
                 }
                 catch (Exception ex) { AldrDiagnostics.Log("PATCH_AUDIT_WARNING", ex.Message); }
             }
@@ -231,7 +231,7 @@ namespace MellaTor
                 // Only records registration, not that the patch ever ran, as the session header
                 // states.
                 bool ok = patches != null && patches.Prefixes.Concat(patches.Postfixes).Concat(patches.Transpilers).Concat(patches.Finalizers)
-                    .Any(p => p.owner == "wire.valheim.heimvoxtr" && (patchTypeFragment == null || (p.PatchMethod.DeclaringType?.FullName ?? "").Contains(patchTypeFragment)));
+                    .Any(p => p.owner == Plugin.Guid && (patchTypeFragment == null || (p.PatchMethod.DeclaringType?.FullName ?? "").Contains(patchTypeFragment)));
                 AldrDiagnostics.Log(ok ? "PATCH_OK" : "PATCH_MISSING", label + ": " + method.DeclaringType.Name + "." + method.Name + (ok ? " registered" : " NOT REGISTERED"));
             }
             catch (Exception ex) { AldrDiagnostics.Log("PATCH_ERROR", label + ": " + ex.Message); }

@@ -355,6 +355,10 @@ namespace MellaTor
             currentFish = new FishingScope { Player = player, Tier = Math.Max(1, fishTier), Quality = 1, Completion = true };
             try { award(); } finally { currentFish = previousFish; }
         }
+        private static class AttackMethods
+        {
+            internal static IEnumerable<MethodBase> Of(params string[] names) { foreach (var name in names) yield return AccessTools.Method(typeof(Attack), name); }
+        }
         [HarmonyPatch]
         private static class AttackPatch
         {

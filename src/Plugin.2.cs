@@ -215,14 +215,3 @@ public sealed class Plugin : BaseUnityPlugin
     /// </summary>
     private void OnDestroy() { AldrDiagnostics.Close(); _harmony?.UnpatchSelf(); }
 }
-
-/// <summary>
-/// The shape the configuration manager reads by field name; only Order is set in this file.
-/// </summary>
-internal sealed class ConfigurationManagerAttributes
-{
-    public bool? Browsable;
-    public string? DispName;
-    public int? Order;
-    public string? Category;
-}

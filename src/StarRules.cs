@@ -7,6 +7,7 @@ namespace MellaTor
     {
         internal static bool EventSpawn;
         internal static GameObject ActivePrefab;
+        internal static Vector3? ActiveSpawnPoint;
         internal static bool Enabled
         {
             get { return Plugin.Enabled != null && Plugin.Enabled.Value && Plugin.Stars.Value && WorldProgress.Ready; }

@@ -9,11 +9,6 @@ using HarmonyLib;
 using System.Reflection.Emit;
 using UnityEngine;
 namespace MellaTor;
-internal enum WildResource {
-    None, Raspberry, Mushroom, Dandelion, Blueberry, Thistle, CarrotSeeds, TurnipSeeds,
-    YellowMushroom, Cloudberry, JotunPuffs, Magecap, Fiddlehead, Smokepuff, Lingonberry,
-    OnionSeeds, Barley, Flax
-}
 internal enum GlobalResource {
     None,
     Wood,

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Configuration;
+using MellaTor;
+using UnityEngine;
+using Xunit;
+
+// Harmony patches and the game's statics are process-wide: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests;
+
+/// <summary>
+/// Loads the plug-in as the example does (a fresh BepInEx folder, the plug-in added to a
+/// GameObject), starts a world with a local player in the Meadows, and unloads it all on Dispose.
+/// </summary>
+public sealed class Host : IDisposable
+{
+    public readonly string Root = Path.Combine(Path.GetTempPath(), "aldr-" + Guid.NewGuid().ToString("N"));
+    public readonly Plugin Plugin;
+    public readonly GameObject Loader, World;
+    public readonly ZoneSystem Zone;
+    public readonly ZNet Net;
+    public readonly Player Player;
+    public string ConfigPath => Path.Combine(Root, "config", Plugin.Guid + ".cfg");
+    public string LogPath => Path.Combine(Root, "Aldr-Diagnostics.log");
+
+    /// <param name="config">Text of a config file saved before the load, if any.</param>
+    public Host(string config = null)
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "config"));
+        if (config != null) File.WriteAllText(Path.Combine(Root, "config", Plugin.Guid + ".cfg"), config);
+        Paths.BepInExRootPath = Root;
+        Heightmap.Map = _ => Heightmap.Biome.Meadows;
+        UnityEngine.Random.Roll = () => 0.5f;
+        EnvMan.s_night = false; RandEventSystem.s_inEvent = false;
+        Game.m_skillGainRate = 1f; Game.m_durabilityRate = 1f;
+        // Cached world reads last a second of unscaled time: each host starts well past them.
+        Time.unscaledTime += 100f; Time.time += 100f; Time.frameCount++;
+
+        Loader = new GameObject("BepInEx_Manager");
+        Plugin = Loader.AddComponent<Plugin>();
+        World = new GameObject("_GameMain");
+        Net = World.AddComponent<ZNet>();
+        Zone = World.AddComponent<ZoneSystem>();
+        World.AddComponent<EnvMan>();
+        World.AddComponent<Game>().StartWorld();
+        Player = new GameObject("Player").AddComponent<Player>();
+        Player.m_localPlayer = Player;
+        Player.OnSpawned();
+    }
+
+    /// <summary>Changes a setting as the config manager would.</summary>
+    public void Set<T>(string section, string key, T value) => Entry<T>(section, key).Value = value;
+    public ConfigEntry<T> Entry<T>(string section, string key)
+    {
+        var definition = new ConfigDefinition(section, key);
+        Assert.True(Plugin.Config.ContainsKey(definition), "no setting " + definition);
+        return Plugin.Config.Bind(definition, default(T));
+    }
+
+    /// <summary>Defeats the named Forsaken ("eikthyr", "gdking", ...) and lets the cache expire.</summary>
+    public void Defeat(params string[] bosses)
+    {
+        foreach (var boss in bosses) Zone.SetGlobalKey("defeated_" + boss);
+        Time.unscaledTime += 2f;
+    }
+
+    public void Dispose()
+    {
+        foreach (var c in Character.GetAllCharacters().ToArray()) UnityEngine.Object.Destroy(c.gameObject);
+        foreach (var d in ItemDrop.s_instances.ToArray()) UnityEngine.Object.Destroy(d.gameObject);
+        UnityEngine.Object.Destroy(World);
+        UnityEngine.Object.Destroy(Loader);
+        Player.m_localPlayer = null;
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
