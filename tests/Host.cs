@@ -68,6 +68,29 @@ public sealed class Host : IDisposable
         Time.unscaledTime += 2f;
     }
 
+    /// <summary>A creature as the game spawns it: a Character with a MonsterAI, hostile to players.</summary>
+    public static Character Creature(string name, Vector3 position, int level = 1)
+    {
+        var go = new GameObject(name);
+        go.transform.position = position;
+        var creature = go.AddComponent<Character>();
+        go.AddComponent<MonsterAI>();
+        creature.m_level = level;
+        return creature;
+    }
+
+    /// <summary>An item prefab (inactive, as an asset) whose ItemDrop carries the given name.</summary>
+    public static GameObject ItemPrefab(string prefabName, string itemName)
+    {
+        var go = new GameObject(prefabName);
+        go.SetActive(false);
+        go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = itemName;
+        return go;
+    }
+
+    /// <summary>What raises have added to the local player's skill so far.</summary>
+    public float Gain(Skills.SkillType skill) => Player.GetSkills().GetSkillList().First(s => s.m_info.m_skill == skill).m_accumulator;
+
     public void Dispose()
     {
         foreach (var c in Character.GetAllCharacters().ToArray()) UnityEngine.Object.Destroy(c.gameObject);
