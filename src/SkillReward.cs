@@ -13,9 +13,9 @@ internal static class SkillReward
     {
         // Only the local player is rewarded, and only while the master, experience and reward
         // switches are all on. Enabled is null-checked in case a grant happens before Awake has
-        // bound it.
+        // bound it. Every reward is scaled by RewardsStrength: 50 halves it.
         if (player == null || player != Player.m_localPlayer || Plugin.Enabled == null || !Plugin.Enabled.Value ||
-            !Plugin.XpEnabled.Value || !Plugin.Rewards.Value || type == Skills.SkillType.None || xp <= 0)
+            !Plugin.XpEnabled.Value || !Plugin.Rewards.Value || type == Skills.SkillType.None || (xp *= Plugin.RewardsStrength.Value / 100f) <= 0)
         {
             return;
         }
