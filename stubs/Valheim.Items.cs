@@ -253,13 +253,12 @@ public class MineRock : MonoBehaviour
         if (m_health > 0f) return;
         m_dropped.AddRange(DropTable.Drop(m_dropItems, transform.position));
         RPC_Hide(0L, hitAreaIndex);
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RPC_Hide(long sender, int index)
-    {
         if (m_removeWhenDestroyed) Object.Destroy(gameObject);
     }
+
+    /// <summary>Hides the mined area; the rock is removed after, as the game's destroy is deferred.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_Hide(long sender, int index) { }
 }
 
 /// <summary>Drops its table when the object it sits on is destroyed (stumps, rocks, bushes).</summary>
