@@ -282,12 +282,15 @@ public class SpawnSystem : MonoBehaviour
     {
         var go = Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
         var character = go.GetComponent<Character>();
-        if (character == null) return;
+        var fish = go.GetComponent<Fish>() ? go.GetComponent<ItemDrop>() : null;
+        if (character == null && fish == null) return;
         int level = critter.m_minLevel;
         float chance = GetLevelUpChance(spawnPoint, critter);
         if (critter.m_levelUpMinCenterDistance <= 0f || spawnPoint.magnitude > critter.m_levelUpMinCenterDistance)
             while (level < critter.m_maxLevel && Random.Range(0f, 100f) <= chance) level++;
-        if (level > 1) character.SetLevel(level);
+        if (level > 1 && character) character.SetLevel(level);
+        // A fish's stars are its item's quality.
+        if (level > 1 && fish) (fish.m_itemData = fish.m_itemData.Clone()).m_quality = level;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
