@@ -18,7 +18,7 @@ namespace MellaTor
     {
         internal static bool On
         {
-            get { return Plugin.Enabled != null && Plugin.Enabled.Value; }
+            get { return Plugin.Enabled != null && Plugin.Enabled.Value && Plugin.DurabilityOn.Value; }
         }
 
         internal static float Jitter()
@@ -26,6 +26,8 @@ namespace MellaTor
             return UnityEngine.Random.Range(0.88f, 1.12f);
         }
         static float UseJitter() { return UnityEngine.Random.Range(0.98f, 1.02f); }
+        // Durability strength scales armour and block wear, not their caps.
+        static float Strength() { return Plugin.DurabilityStrength.Value / 100f; }
 
         internal static bool Wears(ItemDrop.ItemData item)
         {
@@ -36,12 +38,12 @@ namespace MellaTor
         /// <summary>What a hit's size costs worn equipment: the more of the
         /// body's health one blow is worth, the harder it hits the kit,
         /// capped and scaled by the game's durability rate.</summary>
-        internal static float WearFromHit(float damage, float maxHealth, float cap)
+        internal static float WearFromHit(float damage, float maxHealth, float points, float cap)
         {
-            // Example: a 30 damage hit at 100 max health costs 30 × jitter × rate, while a 200 hit
-            // is held to 65 by the armour cap. Max health is floored at 1 and negative damage
-            // counts as 0.
-            return Mathf.Min(cap, 100f * Mathf.Max(0f, damage) / Mathf.Max(1f, maxHealth)) * Jitter() * Game.m_durabilityRate;
+            // Example: at 100 points a 30 damage hit at 100 max health costs 30 × jitter × rate,
+            // while a 200 hit is held to 65 by the armour cap. Max health is floored at 1 and
+            // negative damage counts as 0.
+            return Mathf.Min(cap, points * Mathf.Max(0f, damage) / Mathf.Max(1f, maxHealth)) * Jitter() * Game.m_durabilityRate;
         }
 
         // Set between Begin and Finish of one player attack; the largest hit
@@ -103,7 +105,7 @@ namespace MellaTor
                 if (__instance == null || hit == null) return false;
                 float damage = hit.GetTotalPhysicalDamage() + hit.GetTotalElementalDamage();
                 if (damage <= 0f) return false;
-                float basePool = WearFromHit(damage, __instance.GetMaxHealth(), 65f);
+                float basePool = WearFromHit(damage, __instance.GetMaxHealth(), Plugin.ArmorWear.Value * Strength(), Plugin.ArmorWearCap.Value);
                 ItemDrop.ItemData chest = Chest((Humanoid)__instance);
                 ItemDrop.ItemData leg = Legs((Humanoid)__instance);
                 ItemDrop.ItemData helmet = Helmet((Humanoid)__instance);
@@ -115,10 +117,10 @@ namespace MellaTor
                 float helmetW = Wears(helmet) ? UnityEngine.Random.Range(0.75f, 1.25f) : 0f;
                 float weight = chestW + legW + helmetW;
                 bool worn = weight > 0f;
-                // With armour worn, the cape takes 2% of the pool. Alone it takes min(3 × rate,
-                // 10% of the pool), e.g. pool 40 at rate 1 gives 3, and the rest of the pool is
-                // charged to nothing.
-                float capeLoss = Wears(cape) ? (worn ? basePool * 0.02f : Mathf.Min(3f * Game.m_durabilityRate, basePool * 0.1f)) : 0f;
+                // With armour worn, the cape takes its share (2%) of the pool. Alone it takes
+                // min(3 × rate, 10% of the pool), e.g. pool 40 at rate 1 gives 3, and the rest of
+                // the pool is charged to nothing.
+                float capeLoss = Wears(cape) ? (worn ? basePool * Plugin.CapeShare.Value / 100f : Mathf.Min(3f * Game.m_durabilityRate, basePool * 0.1f)) : 0f;
                 float armor = basePool - capeLoss;
                 if (weight > 0f)
                 {
@@ -151,10 +153,10 @@ namespace MellaTor
             {
                 ItemDrop.ItemData item = __state.Item;
                 if (item == null || item.m_durability >= __state.Before) return;
-                // Replaces vanilla's loss. Example at rate 1 and max health 100: 50 blockable
-                // damage costs about 50 × 0.45 = 22.5, while 200 is capped at 100, scaled to 45,
-                // then held to 35.
-                float planned = Mathf.Min(35f * Game.m_durabilityRate, ImpactDurability.WearFromHit(__state.Incoming, __state.MaxHealth, 100f) * 0.45f);
+                // Replaces vanilla's loss. Example at rate 1 and max health 100 with block wear 45:
+                // 50 blockable damage costs about 50 × 0.45 = 22.5, while 200 is capped at 100,
+                // scaled to 45, then held to the block wear cap of 35.
+                float planned = Mathf.Min(Plugin.BlockWearCap.Value * Game.m_durabilityRate, ImpactDurability.WearFromHit(__state.Incoming, __state.MaxHealth, 100f, 100f) * Plugin.BlockWear.Value / 100f * Strength());
                 item.m_durability = Mathf.Max(0f, __state.Before - planned);
             }
         }
