@@ -257,12 +257,11 @@ public class Player : Humanoid
         for (int i = pkg.ReadInt(); i > 0; i--) m_customData[pkg.ReadString()] = pkg.ReadString();
     }
 
-    /// <summary>Drops the inventory into a gravestone (cleared here) and removes the player.</summary>
+    /// <summary>Drops the inventory into a gravestone (cleared here); the body stays until the host respawns.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnDeath()
     {
         m_inventory.RemoveAll();
-        base.OnDeath();
     }
 
     protected override void OnDamaged(HitData hit) => DamageArmorDurability(hit);
