@@ -316,6 +316,12 @@ public class Player : Humanoid
     }
 
     public void EndDodge() => m_inDodge = false;
+
+    /// <summary>The game's stealth update: sneaking within stealth range of an enemy raises Sneak.</summary>
+    public void UpdateStealth() { if (IsCrouching() && BaseAI.InStealthRange(this)) RaiseSkill(Skills.SkillType.Sneak, 1f); }
+
+    /// <summary>Runs for dt seconds at the player's velocity; running raises Run.</summary>
+    public void UpdateRun(float dt) { transform.position += m_velocity * dt; RaiseSkill(Skills.SkillType.Run, 1f); }
 }
 
 public class Skills
@@ -571,14 +577,10 @@ public class BaseAI : MonoBehaviour
     public bool IsAlerted() => m_alerted;
     public bool IsEnemy(Character other) => other && m_hostile && other.IsPlayer() != GetComponent<Character>()?.IsPlayer() && !(GetComponent<Character>()?.IsTamed() ?? false);
 
-    /// <summary>Whether the character is close enough to be noticed; the game checks sight and noise.</summary>
+    /// <summary>Whether an unaware enemy is close enough to notice the character; the game checks sight and noise.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool InStealthRange(Character me)
-    {
-        bool inRange = Vector3.Distance(me.transform.position, transform.position) < 20f;
-        if (inRange && me is Player p && p.IsCrouching()) p.RaiseSkill(Skills.SkillType.Sneak, 1f);
-        return inRange;
-    }
+    public static bool InStealthRange(Character me) => Character.GetAllCharacters().Any(c => c.GetBaseAI() is BaseAI ai
+        && !ai.IsAlerted() && ai.IsEnemy(me) && Vector3.Distance(me.transform.position, c.transform.position) < 20f);
 }
 
 public class MonsterAI : BaseAI
