@@ -62,7 +62,6 @@ public class ExperienceTests
         Assert.Equal(1.10f, Pick(host), 3);
         // Eikthyr makes the Black Forest the progress biome: 20% of its step counts everywhere.
         host.Defeat("eikthyr");
-        Time.time += 2f; // the plug-in keeps the world's tier for 2 s
         Assert.Equal(1.12f, Pick(host), 3);
         // The crop reward of 0.5 gets half the location bonus: 0.5 x 1.06.
         Assert.Equal(1.12f + 0.53f, Pick(host, crop: true), 3);

@@ -61,11 +61,12 @@ public sealed class Host : IDisposable
         return Plugin.Config.Bind(definition, default(T));
     }
 
-    /// <summary>Defeats the named Forsaken ("eikthyr", "gdking", ...) and lets the cache expire.</summary>
+    /// <summary>Defeats the named Forsaken ("eikthyr", "gdking", ...) and lets the plug-in's cached
+    /// world reads expire (1 s of unscaled time, 2 s of game time).</summary>
     public void Defeat(params string[] bosses)
     {
         foreach (var boss in bosses) Zone.SetGlobalKey("defeated_" + boss);
-        Time.unscaledTime += 2f;
+        Time.unscaledTime += 2f; Time.time += 2f;
     }
 
     /// <summary>A creature as the game spawns it: a Character with a MonsterAI, hostile to players.</summary>
