@@ -137,17 +137,15 @@ namespace UnityEngine
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     }
 
-    public class Behaviour : Component { public bool enabled { get; set; } = true; }
+    public class Behaviour : Component { }
     /// <summary>Awake runs once, when the behaviour is added to an active object or the object is
     /// activated; a prefab made inactive stays asleep, as an asset does.</summary>
     public class MonoBehaviour : Behaviour { internal bool awoken; }
     public class Collider : Component { }
-    public class Rigidbody : Component { public Vector3 velocity; }
 
     public class Renderer : Component
     {
         public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
     }
     public class SkinnedMeshRenderer : Renderer { }
 
@@ -278,7 +276,6 @@ namespace UnityEngine
         public static float time { get; set; }
         public static float unscaledTime { get; set; }
         public static float deltaTime { get; set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; set; }
     }
 

@@ -314,8 +314,6 @@ public class Player : Humanoid
         RaiseSkill(Skills.SkillType.Dodge, 1f);
     }
 
-    public void EndDodge() => m_inDodge = false;
-
     /// <summary>The game's stealth update: sneaking within stealth range of an enemy raises Sneak.</summary>
     public void UpdateStealth() { if (IsCrouching() && BaseAI.InStealthRange(this)) RaiseSkill(Skills.SkillType.Sneak, 1f); }
 

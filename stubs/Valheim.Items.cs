@@ -28,7 +28,7 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 50, m_maxQuality = 1, m_toolTier;
             public bool m_useDurability;
-            public float m_maxDurability = 100f, m_useDurabilityDrain = 1f, m_timedBlockBonus = 1f, m_attackForce = 20f, m_backstabBonus = 1f;
+            public float m_useDurabilityDrain = 1f, m_timedBlockBonus = 1f, m_attackForce = 20f, m_backstabBonus = 1f;
             public float m_food, m_foodStamina, m_foodEitr;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public HitData.DamageTypes m_damages;
@@ -337,7 +337,7 @@ public class FishingFloat : MonoBehaviour
 
 public class CookingStation : MonoBehaviour
 {
-    public class ItemConversion { public ItemDrop m_from, m_to; public float m_cookTime = 10f; }
+    public class ItemConversion { public ItemDrop m_from, m_to; }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public ItemDrop m_overCookedItem;
     public Transform[] m_slots = new Transform[1];

@@ -42,7 +42,6 @@ public class ZoneSystem : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString());
@@ -170,7 +169,6 @@ public class ZNetScene : MonoBehaviour
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
-    public List<GameObject> m_items = new List<GameObject>();
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 }
@@ -306,7 +304,7 @@ public class SpawnSystem : MonoBehaviour
 /// <summary>A creature nest: spawns one of its prefabs at a time.</summary>
 public class SpawnArea : MonoBehaviour
 {
-    public class SpawnData { public GameObject m_prefab; public float m_weight = 1f; public int m_minLevel = 1, m_maxLevel = 1; }
+    public class SpawnData { public GameObject m_prefab; public int m_minLevel = 1, m_maxLevel = 1; }
     public List<SpawnData> m_prefabs = new List<SpawnData>();
     public float m_levelupChance = 15f;
 
