@@ -93,7 +93,7 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     public ItemDrop.ItemData m_rightItem, m_leftItem;
-    private ItemDrop.ItemData m_chestItem, m_legItem, m_helmetItem, m_shoulderItem;
+    protected ItemDrop.ItemData m_chestItem, m_legItem, m_helmetItem, m_shoulderItem;
     public bool m_blocking;
     /// <summary>Time since the block was raised: a parry needs a block raised just before.</summary>
     private float m_blockTimer;
@@ -270,12 +270,11 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DamageArmorDurability(HitData hit)
     {
-        var worn = new[] { GetField("m_chestItem"), GetField("m_legItem"), GetField("m_helmetItem"), GetField("m_shoulderItem") }.Where(i => i != null).ToList();
+        var worn = new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem }.Where(i => i != null).ToList();
         if (worn.Count == 0) return;
         var piece = worn[Random.Range(0, worn.Count)];
         piece.m_durability = Mathf.Max(0f, piece.m_durability - hit.GetTotalPhysicalDamage() * Game.m_durabilityRate);
     }
-    private ItemDrop.ItemData GetField(string name) => (ItemDrop.ItemData)typeof(Humanoid).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(this);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddKnownItem(ItemDrop.ItemData item) => m_knownMaterial.Add(item.m_shared.m_name);
