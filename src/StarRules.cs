@@ -17,7 +17,7 @@ namespace MellaTor
         {
             // Out-of-range tiers and the disabled state return the game's chance unchanged.
             if (!Enabled || biome < 0 || biome >= 8) return chance;
-            float added = WorldProgress.GetBonus(biome, Plugin.StarBonus.Value);
+            float added = WorldProgress.GetBonus(biome, Plugin.StarBonus.Value, ActiveSpawnPoint);
             float adjusted = (float)ProgressionMath.StarChance(chance, originalBase, added, Plugin.StarCap.Value);
             if (AldrDiagnostics.Active)
                 AldrDiagnostics.Sample("STAR_ROLL", "native_biome_tier=" + (biome + 1)

@@ -92,6 +92,24 @@ public class CreatureStarsTests
     }
 
     [Fact]
+    public void WithPlayerBasedProgressThePlayerNearestTheSpawnCountsForChanceAndLimit()
+    {
+        using var host = new Host();
+        Heightmap.Map = _ => Heightmap.Biome.Swamp;
+        var data = Entry(host, "Draugr", out var system, maxLevel: 2);
+        data.m_biome = Heightmap.Biome.Swamp; data.m_overrideLevelupChance = 20f;
+        host.Zone.SetGlobalKey(GlobalKeys.PlayerEvents);
+        host.Player.transform.position = new Vector3(1000f, 0f, 0f);
+        var near = new GameObject("Player").AddComponent<Player>();
+        near.m_playerID = 2; near.AddUniqueKey("defeated_bonemass");
+        host.Defeat();
+
+        // Bonemass's keys by the spawn: the limit 2 becomes 3 and the chance 20% + 8 x 20/20 = 28%.
+        Assert.Equal(3, Level(0.279f, system));
+        Assert.Equal(1, Level(0.281f, system));
+    }
+
+    [Fact]
     public void NightAddsAStarOutsideInteriors()
     {
         using var host = new Host();
