@@ -23,6 +23,10 @@ public class Character : MonoBehaviour
     public HitData.DamageModifiers m_damageModifiers;
     /// <summary>The last push this character received, as ApplyPushback(dir, force) got it.</summary>
     public Vector3 m_pushDir; public float m_pushForce;
+    public List<WeakSpot> m_weakSpots = new List<WeakSpot>();
+    /// <summary>The collider blows at this character land on: the host sets a weak spot's to aim
+    /// at it; null is the body.</summary>
+    public Collider m_aimedAt;
     protected float m_currentHealth = -1f;
 
     protected virtual void Awake() { s_characters.Add(this); m_currentHealth = m_health; }
@@ -44,7 +48,9 @@ public class Character : MonoBehaviour
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public virtual Skills GetSkills() => null;
     public virtual float GetRandomSkillFactor(Skills.SkillType skill) => 1f;
-    public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null) => m_damageModifiers;
+    public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null) => weakspot ? weakspot.m_damageModifiers : m_damageModifiers;
+    private int FindWeakSpotIndex(Collider c) => c ? m_weakSpots.FindIndex(w => w.m_collider == c) : -1;
+    private WeakSpot GetWeakSpot(int index) => index >= 0 && index < m_weakSpots.Count ? m_weakSpots[index] : null;
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
 
     /// <summary>The game sends the hit to the owner; here it is taken at once.</summary>
@@ -57,7 +63,7 @@ public class Character : MonoBehaviour
         if (m_dead) return;
         if (this is Humanoid h && h.m_blocking && h.BlockAttack(hit, hit.GetAttacker())) return;
         ApplyPushback(hit);
-        hit.ApplyResistance(GetDamageModifiers(), out var modifier);
+        hit.ApplyResistance(GetDamageModifiers(GetWeakSpot(FindWeakSpotIndex(hit.m_hitCollider))), out var modifier);
         AddStaggerDamage(hit.GetTotalStaggerDamage(), hit.m_dir);
         OnDamaged(hit);
         ApplyDamage(hit, true, true, modifier);
@@ -417,7 +423,7 @@ public class HitData
     };
 }
 
-public class WeakSpot : MonoBehaviour { public HitData.DamageModifiers m_damageModifiers; }
+public class WeakSpot : MonoBehaviour { public Collider m_collider; public HitData.DamageModifiers m_damageModifiers; }
 
 /// <summary>An attack of a weapon: its type picks which of the game's attack methods runs.</summary>
 public class Attack
@@ -454,7 +460,8 @@ public class Attack
     private HitData NewHit(Character target)
     {
         var hit = new HitData { m_damage = m_weapon.GetDamage(), m_skill = m_weapon.m_shared.m_skillType, m_pushForce = m_weapon.m_shared.m_attackForce,
-            m_backstabBonus = m_weapon.m_shared.m_backstabBonus, m_toolTier = m_weapon.m_shared.m_toolTier, m_point = target ? target.transform.position : m_character.transform.position };
+            m_backstabBonus = m_weapon.m_shared.m_backstabBonus, m_toolTier = m_weapon.m_shared.m_toolTier, m_point = target ? target.transform.position : m_character.transform.position,
+            m_hitCollider = target ? target.m_aimedAt : null };
         hit.m_dir = target ? (target.transform.position - m_character.transform.position).normalized : m_character.transform.forward;
         hit.SetAttacker(m_character);
         return hit;

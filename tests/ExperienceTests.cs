@@ -178,6 +178,17 @@ public class ExperienceTests
         // Hit XP strength 50 keeps half of what the weakness adds.
         host.Set(General, "Hit XP strength (%)", 50f);
         Assert.Equal(1.375f, Swing(host), 3);
+        // A fresh Boar resistant but for its head, which doubles the blow: only a blow there counts more.
+        UnityEngine.Object.Destroy(boar.gameObject);
+        boar = Boar();
+        boar.m_damageModifiers.m_slash = HitData.DamageModifier.Resistant;
+        var head = new GameObject("Head").AddComponent<WeakSpot>();
+        head.m_collider = head.gameObject.AddComponent<Collider>();
+        head.m_damageModifiers.m_slash = HitData.DamageModifier.VeryWeak;
+        boar.m_weakSpots.Add(head);
+        Assert.Equal(1.1f, Swing(host), 3);
+        boar.m_aimedAt = head.m_collider;
+        Assert.Equal(1.65f, Swing(host), 3);
     }
 
     /// <summary>
