@@ -470,10 +470,15 @@ public class Attack
     private List<Character> InReach() => Character.GetAllCharacters().ToList()
         .Where(c => c != m_character && !c.IsDead() && Vector3.Distance(c.transform.position, m_character.transform.position) <= m_attackRange).ToList();
 
-    /// <summary>Hits every character in reach with the swing's damage, wears the weapon and raises
-    /// its skill when something was hit.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void DoMeleeAttack()
+    private void DoMeleeAttack() => HitInReach();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void DoAreaAttack() => HitInReach();
+
+    /// <summary>A melee or area swing: hits every character in reach with the swing's damage, wears
+    /// the weapon and raises its skill when something was hit.</summary>
+    private void HitInReach()
     {
         float roll = m_character.GetRandomSkillFactor(m_weapon.m_shared.m_skillType);
         var targets = InReach();
@@ -486,9 +491,6 @@ public class Attack
         Wear();
         if (targets.Count > 0) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void DoAreaAttack() => DoMeleeAttack();
 
     /// <summary>Fires the projectile straight at the nearest character in reach.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -38,6 +38,11 @@ public class DurabilityKnockbackTests
         var sword = Wear(host, Type.OneHandedWeapon, damage: 150f);
         host.Player.StartAttack(null, false);
         Assert.Equal(100f - 1.03f, sword.m_durability, 3);
+        // An area swing that deals no damage wears its 10 by 3% less, once.
+        var axe = Wear(host, Type.TwoHandedWeapon);
+        axe.m_shared.m_useDurabilityDrain = 10f; axe.m_shared.m_attack.m_attackType = Attack.AttackType.Area;
+        host.Player.StartAttack(null, false);
+        Assert.Equal(100f - 9.7f, axe.m_durability, 3);
     }
 
     [Fact]
