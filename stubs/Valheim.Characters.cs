@@ -2,8 +2,9 @@
  * Plain stand-in for the game's (Valheim's) characters, skills, hits, attacks and status effects.
  * The game can't be had here: these classes hold only the members the plug-in calls or patches,
  * under the names, signatures and private fields its patches and AccessTools lookups expect, and
- * act plainly: a hit lowers health, a raise adds to the skill's accumulator, an attack hits the
- * characters in reach. The host (the example or a test) sets the state the game would compute.
+ * act plainly: a hit lowers health, a raise adds to the skill's accumulator and levels it up, an
+ * attack hits the characters in reach. The host (the example or a test) sets the state the game
+ * would compute.
  * Methods that Harmony patches and that other stand-in code calls are kept from inlining.
  */
 using System.Collections.Generic;
@@ -342,6 +343,7 @@ public class Skills
         public SkillDef m_info;
         public float m_level, m_accumulator;
         public Skill(SkillDef info) { m_info = info; }
+        public float GetNextLevelRequirement() => Mathf.Pow(Mathf.Floor(m_level + 1f), 1.5f) * 0.5f + 0.5f;
     }
 
     internal Player m_player;
@@ -361,13 +363,19 @@ public class Skills
     public float GetSkillFactor(SkillType type) => GetSkillLevel(type) / 100f;
     public void SetLevel(SkillType type, float level) => GetSkill(type).m_level = level;
 
-    /// <summary>Adds the gain to the skill's accumulator; what a raise adds is what a test reads.</summary>
+    /// <summary>Adds the gain to the skill's accumulator; each time that reaches the next level's
+    /// requirement, the skill levels up (to 100 at most) and keeps what passed it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RaiseSkill(SkillType skillType, float factor)
     {
         if (skillType == SkillType.None) return;
         var skill = GetSkill(skillType);
         skill.m_accumulator += skill.m_info.m_increseStep * factor * Game.m_skillGainRate;
+        while (skill.m_level < 100f && skill.m_accumulator >= skill.GetNextLevelRequirement())
+        {
+            skill.m_accumulator -= skill.GetNextLevelRequirement();
+            skill.m_level = Mathf.Min(100f, skill.m_level + 1f);
+        }
     }
 }
 

@@ -10,7 +10,7 @@ public class ExpeditionSleepTests
     /// <summary>With the default growth rates, 16 expedition minutes: 0.3 x 16 + 0.067 x 16^1.5.</summary>
     private const float Sixteen = 1f + (0.3f * 16f + 0.067f * 64f) / 100f;
 
-    private static float Gain(Player p) => p.GetSkills().GetSkillList().First(s => s.m_info.m_skill == Jump).m_accumulator;
+    private static float Gain(Player p) => Host.Gain(p, Jump);
 
     /// <summary>What one raise of 1 adds to the skill now.</summary>
     private static float Raise(Player p)
@@ -145,10 +145,11 @@ public class ExpeditionSleepTests
     public void WakingAddsTheShareOfTheXpEarned()
     {
         using var host = new Host();
-        host.Player.GetSkills().SetLevel(Jump, 20f);
-        EarnAt(host, 1000, 1f);
-        EarnAt(host, 1050, 2f);
-        Assert.Equal(0.2f * 3f, Sleep(host, 1100, 1500), 4);
+        // From level 0, 10 XP reach level 3 with 3.988 of the 4.5 toward level 4: the payout of 2 passes it.
+        EarnAt(host, 1000, 4f);
+        EarnAt(host, 1050, 6f);
+        Assert.Equal(0.2f * 10f, Sleep(host, 1100, 1500), 4);
+        Assert.Equal(4f, host.Player.GetSkillLevel(Jump));
     }
 
     [Fact]

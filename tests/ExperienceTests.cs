@@ -77,12 +77,13 @@ public class ExperienceTests
         host.Player.GetSkills().SetLevel(S.Swords, 40f);
         Assert.Equal(2f, Swing(host, S.Axes), 3);
         // The Black Forest (tier 2, threshold 8 + 6 x 2 = 20): catch-up 15% x (20 - 10) / 20 for
-        // Clubs at 10 plus the location's 10%, and for Axes the transfer's 100% beats catch-up's 15%.
+        // Clubs at 10 plus the location's 10%, and for Axes, at 1 after its 2 XP, the transfer's
+        // 100% x (30 - 1) / 30 beats catch-up's 15%.
         Heightmap.Map = _ => Heightmap.Biome.BlackForest;
         host.Player.GetSkills().SetLevel(S.Swords, 10f);
         Assert.Equal(1.175f, Swing(host, S.Swords), 3);
         host.Player.GetSkills().SetLevel(S.Swords, 40f);
-        Assert.Equal(2.1f, Swing(host, S.Axes), 3);
+        Assert.Equal(1f + 29f / 30f + 0.1f, Swing(host, S.Axes), 3);
     }
 
     [Fact]
@@ -224,6 +225,8 @@ public class ExperienceTests
         RandEventSystem.s_inEvent = true;
         float withChallenge = Swing(host);
         host.Set(General, "Challenge XP", false);
+        // Back to the level the first swing started at.
+        host.Player.GetSkills().SetLevel(S.Swords, 0f);
         Assert.Equal(Swing(host), withChallenge, 3);
     }
 

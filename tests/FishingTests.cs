@@ -134,7 +134,8 @@ public class FishingTests
         Reel(host, WildFish("Fish3", quality: 2));
 
         // Reeling: 1 × (location 1.25 + catch-up 0.15 + quality 0.25).
-        // Catch: (3 + 1.5 × 1) × (half the location, 1.125, + catch-up 0.15).
-        Assert.Equal(1.65f + 4.5f * 1.275f, host.Gain(Skills.SkillType.Fishing), 3);
+        // Catch, with Fishing at 1 after the reeling: (3 + 1.5 × 1) × (half the location, 1.125,
+        // + catch-up 0.15 × 25/26).
+        Assert.Equal(1.65f + 4.5f * (1.125f + 0.15f * 25f / 26f), host.Gain(Skills.SkillType.Fishing), 3);
     }
 }

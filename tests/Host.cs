@@ -90,7 +90,15 @@ public sealed class Host : IDisposable
     }
 
     /// <summary>What raises have added to the local player's skill so far.</summary>
-    public float Gain(Skills.SkillType skill) => Player.GetSkills().GetSkillList().First(s => s.m_info.m_skill == skill).m_accumulator;
+    public float Gain(Skills.SkillType skill) => Gain(Player, skill);
+
+    /// <summary>What raises have added to a player's skill: its accumulator and the requirements of
+    /// the levels it passed.</summary>
+    public static float Gain(Player player, Skills.SkillType type)
+    {
+        var skill = player.GetSkills().GetSkillList().First(s => s.m_info.m_skill == type);
+        return skill.m_accumulator + Enumerable.Range(1, (int)skill.m_level).Sum(level => Mathf.Pow(level, 1.5f) * 0.5f + 0.5f);
+    }
 
     public void Dispose()
     {
