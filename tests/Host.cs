@@ -97,7 +97,8 @@ public sealed class Host : IDisposable
     public static float Gain(Player player, Skills.SkillType type)
     {
         var skill = player.GetSkills().GetSkillList().First(s => s.m_info.m_skill == type);
-        return skill.m_accumulator + Enumerable.Range(1, (int)skill.m_level).Sum(level => Mathf.Pow(level, 1.5f) * 0.5f + 0.5f);
+        return skill.m_accumulator + Enumerable.Range(0, (int)skill.m_level)
+            .Sum(level => new Skills.Skill(skill.m_info) { m_level = level }.GetNextLevelRequirement());
     }
 
     public void Dispose()
