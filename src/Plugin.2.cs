@@ -156,8 +156,9 @@ public sealed class Plugin : BaseUnityPlugin
         // machine.
         Diagnostics = Config.Bind("12 - Diagnostics", "Enable diagnostics", false, "Writes BepInEx/Aldr-Diagnostics.log. Local, not synced.");
         // Writes the file once, after all entries exist, because SaveOnConfigSet was turned off at
-        // the start of Awake.
+        // the start of Awake. Saving is then switched back on so later edits persist at once.
         Config.Save();
+        Config.SaveOnConfigSet = true;
         // Started before patching so that patch failures below can already be logged to the
         // diagnostics file.
         AldrDiagnostics.Start(Logger);
