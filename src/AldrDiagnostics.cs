@@ -129,7 +129,7 @@ namespace MellaTor
         {
             if (!Active) return;
             Log("FEATURES", "master=" + Plugin.Enabled.Value + " creatures=" + Plugin.Stars.Value + " forage=" + Plugin.Forage.Value + " materials=" + Plugin.Materials.Value + " fishing=" + Plugin.FishYields.Value + " xp=" + Plugin.XpEnabled.Value + " challenge=" + Plugin.XpChallenge.Value + " rewards=" + Plugin.Rewards.Value + " expedition=" + Plugin.ExpeditionEnabled.Value);
-            Log("CONFIG", "biomeXp=" + Plugin.XpProgressionStrength.Value + "% catchUp=" + Plugin.XpCatchUpBonus.Value + "% weaponTransfer=" + Plugin.XpWeaponTransfer.Value + "% combat=" + Plugin.XpCombatStrength.Value + "% parry=" + Plugin.XpParryStrength.Value + "% dodge=" + Plugin.XpDodgeStrength.Value + "% fishYield=" + Plugin.FishYieldBonus.Value + "% forageVeteran=" + Plugin.VeteranForage.Value + "% materialVeteran=" + Plugin.VeteranMaterials.Value + "% expeditionPerMinute=" + Plugin.VenturePerKm.Value + "% raid=" + Plugin.RaidBonus.Value + "%");
+            Log("CONFIG", "biomeXp=" + Plugin.XpProgressionStrength.Value + "% catchUp=" + Plugin.XpCatchUpBonus.Value + "% weaponTransfer=" + Plugin.XpWeaponTransfer.Value + "% combat=" + Plugin.XpCombatStrength.Value + "% parry=" + Plugin.XpParryStrength.Value + "% dodge=" + Plugin.XpDodgeStrength.Value + "% fishYield=" + Plugin.FishYieldBonus.Value + "% forageVeteran=" + Plugin.VeteranForage.Value + "% materialVeteran=" + Plugin.VeteranMaterials.Value + "% expeditionPerMinute=" + Plugin.ExpeditionPerMinute.Value + "% raid=" + Plugin.RaidBonus.Value + "%");
             try
             {
                 foreach (KeyValuePair<string, PluginInfo> entry in Chainloader.PluginInfos)

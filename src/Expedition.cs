@@ -45,7 +45,7 @@ namespace MellaTor
         private static float Curve { get { return Plugin.ExpeditionCurve.Value; } }
         private static float SailShare { get { return Plugin.ExpeditionSailShare.Value / 100f; } }
         private static float Pace { get { return TierPace[Mathf.Clamp(biomeTier, 0, TierPace.Length - 1)]; } }
-        private static float PerMinute { get { return Plugin.VenturePerKm == null ? 0f : Plugin.VenturePerKm.Value; } }
+        private static float PerMinute { get { return Plugin.ExpeditionPerMinute == null ? 0f : Plugin.ExpeditionPerMinute.Value; } }
         internal static float ActivePercent { get { return atBase ? 0f : StoredPercent; } }
         /// <summary>
         /// Set only for a death with a gravestone; while set, Tick neither grows nor fades the

@@ -143,7 +143,7 @@ internal static class AldrDiagnostics
             + "% weaponTransfer=" + Plugin.XpWeaponTransfer.Value + "% combat=" + Plugin.XpCombatStrength.Value
             + "% parry=" + Plugin.XpParryStrength.Value + "% dodge=" + Plugin.XpDodgeStrength.Value
             + "% fishYield=" + Plugin.FishYieldBonus.Value + "% forageVeteran=" + Plugin.VeteranForage.Value
-            + "% materialVeteran=" + Plugin.VeteranMaterials.Value + "% expeditionPerMinute=" + Plugin.VenturePerKm.Value
+            + "% materialVeteran=" + Plugin.VeteranMaterials.Value + "% expeditionPerMinute=" + Plugin.ExpeditionPerMinute.Value
             + "% raid=" + Plugin.RaidBonus.Value + "%");
         try
         {

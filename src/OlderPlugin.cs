@@ -41,7 +41,7 @@ public sealed class Plugin : BaseUnityPlugin
         FishQualityFactor = null!, FishBonusCap = null!, XpProgressionStrength = null!, XpProgressShare = null!,
         XpRewardLocationShare = null!, XpCatchUpBonus = null!, XpCatchUpBase = null!, XpCatchUpPerTier = null!,
         XpWeaponTransfer = null!, XpTransferShare = null!, XpTransferMinimum = null!,
-        VenturePerKm = null!, ExpeditionCurve = null!, ExpeditionCredit = null!, ExpeditionRoamRadius = null!,
+        ExpeditionPerMinute = null!, ExpeditionCurve = null!, ExpeditionCredit = null!, ExpeditionRoamRadius = null!,
         ExpeditionRoamMinutes = null!, ExpeditionSailShare = null!, ExpeditionBaseDecay = null!,
         ExpeditionBaseDoubling = null!, ExpeditionIdleDecay = null!, ExpeditionIdleGrace = null!,
         XpStarBonus = null!, RaidBonus = null!, XpExtrasCap = null!, XpExtrasCapRanged = null!,
@@ -83,7 +83,7 @@ public sealed class Plugin : BaseUnityPlugin
         XpTransferShare = Number("03 - Catch-up", "Transfer threshold (% of best)", 75, "Threshold = this share of your best combat skill.", 0, 100);
         XpTransferMinimum = Number("03 - Catch-up", "Transfer minimum best skill", 20, "Transfer starts once your best combat skill reaches this.", 0, 100);
         ExpeditionEnabled = Toggle("04 - Expedition", "Expedition", true, "Bonus that grows while you adventure away from bases.");
-        VenturePerKm = Number("04 - Expedition", "Linear growth (% per minute)", .3f, "Bonus = linear x T + curve x T^1.5, T = expedition minutes.", 0, 5);
+        ExpeditionPerMinute = Number("04 - Expedition", "Linear growth (% per minute)", .3f, "Bonus = linear x T + curve x T^1.5, T = expedition minutes.", 0, 5);
         ExpeditionCurve = Number("04 - Expedition", "Curve growth (% per minute^1.5)", .067f, "See linear growth.", 0, 1);
         ExpeditionCredit = Number("04 - Expedition", "Credit per XP gain (s)", 30, "Each XP gain adds the time since the previous one, up to this.", 1, 120);
         ExpeditionRoamRadius = Number("04 - Expedition", "Roam distance (m)", 20, "Grows only while you move this far within the roam time.", 0, 200);

@@ -66,7 +66,7 @@ namespace MellaTor
         /// most, a strength entry. SleepXpShare and XpProgressionStrength get null in place of a
         /// strength.
         /// </summary>
-        internal static Scaled XpProgressionStrength, XpCatchUpBonus, XpWeaponTransfer, VenturePerKm, ExpeditionCurve, XpStarBonus, RaidBonus,
+        internal static Scaled XpProgressionStrength, XpCatchUpBonus, XpWeaponTransfer, ExpeditionPerMinute, ExpeditionCurve, XpStarBonus, RaidBonus,
             SleepXpShare, StarBonus, ForageBonus, VeteranForage, MushroomBlackForestPremium, ThistleSwampElderPremium,
             ThistleSwampBonemassPremium, MaterialBonus, VeteranMaterials, StoneBonus, StoneLater, WoodEikthyr, WoodElder,
             WoodLater, CoreWoodElder, FineWoodElder, FineWoodYagluth, AshwoodFader, FishYieldBonus;
@@ -198,7 +198,7 @@ namespace MellaTor
             Materials = Toggle(General, "Natural materials", true, "Trees, rocks and deposits give more as you defeat Forsaken. Details in section 09.");
             var materialStrength = Strength("Natural materials", "Scales all yields.");
             FishYields = Toggle(General, "Wild fishing", true, "More and better fish in conquered biomes. Details in section 10.");
-            var dishesStrength = Strength("Wild fishing", "Scales the fish bonus.");
+            var fishStrength = Strength("Wild fishing", "Scales the fish bonus.");
             DurabilityOn = Toggle(General, "Durability", true, "Armor and shields wear by how hard you were hit. Details in section 14.");
             DurabilityStrength = Strength("Durability", "Scales armor and block wear.");
             KnockbackOn = Toggle(General, "Knockback", true, "A hit knocks back by how much of the target's maximum health it takes: 50% as in vanilla, less below that, up to twice as far. Details in section 15.");
@@ -222,7 +222,7 @@ namespace MellaTor
             // the two growth rates follow Expedition strength; the credit, roam, sail and decay
             // settings below are plain numbers. With defaults, 16 minutes give 0.3 x 16 + 0.067 x
             // 16^1.5 = 4.8 + 4.29, about 9.1%.
-            VenturePerKm = Number("04 - Expedition", "Linear growth (% per minute)", 0.3f, "Bonus = linear x T + curve x T^1.5, T = expedition minutes.", 0, 5, ExpeditionEnabled, expeditionStrength);
+            ExpeditionPerMinute = Number("04 - Expedition", "Linear growth (% per minute)", 0.3f, "Bonus = linear x T + curve x T^1.5, T = expedition minutes.", 0, 5, ExpeditionEnabled, expeditionStrength);
             ExpeditionCurve = Number("04 - Expedition", "Curve growth (% per minute^1.5)", 0.067f, "See linear growth.", 0, 1, ExpeditionEnabled, expeditionStrength);
             ExpeditionCredit = Number("04 - Expedition", "Credit per XP gain (s)", 30, "Each XP gain adds the time since the previous one, up to this.", 1, 120);
             ExpeditionRoamRadius = Number("04 - Expedition", "Roam distance (m)", 20, "Grows only while you move this far within the roam time.", 0, 200);
@@ -292,7 +292,7 @@ namespace MellaTor
             // The fish bonus follows Wild fishing strength. The three toggles below are plain
             // synced bools that are not wrapped in Scaled, and the cap is a separate number that
             // goes up to 200.
-            FishYieldBonus = new Scaled(Number("10 - Fishing", "Fish bonus after biome Forsaken (%)", 15, "Bonus for that biome's native fish. Later Forsaken add their share (section 11).", 0, 100), FishYields, dishesStrength);
+            FishYieldBonus = new Scaled(Number("10 - Fishing", "Fish bonus after biome Forsaken (%)", 15, "Bonus for that biome's native fish. Later Forsaken add their share (section 11).", 0, 100), FishYields, fishStrength);
             FishBonusCap = Number("10 - Fishing", "Fish bonus cap (%)", 80, "Highest total fish bonus.", 0, 200);
             FishExtraCatch = Toggle("10 - Fishing", "Extra fish per catch", true, "Rod catch: bonus % chance of one more fish of the same quality.");
             FishSpawnBoost = Toggle("10 - Fishing", "More fish", true, "Spawn chance and spawn rate x (1 + bonus); population cap + bonus % (at least +1).");
