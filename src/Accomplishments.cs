@@ -108,7 +108,7 @@ internal static class Accomplishments
     {
       return;
     }
-    var diff = targetTier - DynamicExperience.PlayerTierOf(player);
+    var diff = targetTier - DynamicExperience.ChallengeTierOf(player);
     var xp = KillXpFor(diff);
     // Each star above 1 adds 50%, with stars clamped to 1..4: stars 3 gives × 2.
     xp *= (1f + (0.5f * (Mathf.Clamp(stars, 1, 4) - 1))) * scale;

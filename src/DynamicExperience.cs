@@ -270,9 +270,9 @@ namespace MellaTor
         /// </summary>
         private static int ChallengeTier(Player player) => Math.Max(1, ProgressTier(player) - 1);
         /// <summary>
-        /// Returns ChallengeTier, not PlayerTier; CatchUpTierOf returns PlayerTier.
+        /// ChallengeTier and, for catch-up, PlayerTier, with 1 when there is no player.
         /// </summary>
-        internal static int PlayerTierOf(Player player) { return player ? ChallengeTier(player) : 1; }
+        internal static int ChallengeTierOf(Player player) { return player ? ChallengeTier(player) : 1; }
         internal static int CatchUpTierOf(Player player) { return player ? PlayerTier(player) : 1; }
         /// <summary>
         /// Highest weapon skill; on ties the first one met wins, and with no level above 0 the
@@ -281,7 +281,7 @@ namespace MellaTor
         internal static bool BestWeapon(Player p, out Skills.SkillType skill, out float level)
         {
             skill = Skills.SkillType.None; level = 0f;
-            var data = p ? SkillData(((Character)p).GetSkills()) : null;
+            var data = p ? SkillData(p.GetSkills()) : null;
             if (data == null) return false;
             foreach (var pair in data)
                 if (IsTransferSkill(pair.Key) && pair.Value != null && pair.Value.m_level > level) { skill = pair.Key; level = pair.Value.m_level; }
@@ -504,39 +504,39 @@ namespace MellaTor
                 // always lowers it.
                 __state = true; xpDepth++;
                 // On these exits the factor passes through unchanged.
-                if (!Plugin.XpOn || SleepBonus.Granting || factor <= 0f || skillType == Skills.SkillType.None || (int)skillType == 999) return;
+                if (!Plugin.XpOn || SleepBonus.Granting || factor <= 0f || skillType == Skills.SkillType.None || skillType == Skills.SkillType.All) return;
                 var p = Player.m_localPlayer; if (!p || p.GetSkills() != __instance) return;
 
                 // Tier for catch-up: the player tier, raised by the target's tier for weapon gains
                 // and the fish tier for fishing.
-                int challengeTier = PlayerTier(p);
+                int catchUpTier = PlayerTier(p);
                 var c = current;
                 if (c != null && c.Player == p && c.Target != null && IsCombatSkill(skillType))
-                    challengeTier = Math.Max(challengeTier, c.TargetTier);
+                    catchUpTier = Math.Max(catchUpTier, c.TargetTier);
                 var fishing = currentFish;
                 if (skillType == Skills.SkillType.Fishing && fishing != null && fishing.Player == p)
-                    challengeTier = Math.Max(challengeTier, fishing.Tier);
+                    catchUpTier = Math.Max(catchUpTier, fishing.Tier);
 
                 // Location tier: current biome, raised only by dangerous non-boss targets or the
                 // fish; it feeds Expedition and BiomeAndProgress.
-                int biomeBarrier = BiomeTier(p.GetCurrentBiome());
+                int locationTier = BiomeTier(p.GetCurrentBiome());
                 if (c != null && c.Player == p && c.Target && c.Dangerous && !c.Boss && IsCombatSkill(skillType))
-                    biomeBarrier = Math.Max(biomeBarrier, c.TargetTier);
+                    locationTier = Math.Max(locationTier, c.TargetTier);
                 if (skillType == Skills.SkillType.Fishing && fishing != null && fishing.Player == p)
-                    biomeBarrier = Math.Max(biomeBarrier, fishing.Tier);
+                    locationTier = Math.Max(locationTier, fishing.Tier);
 
                 // Unchanged factor kept for the diagnostics call at the end.
-                float score = factor;
+                float originalFactor = factor;
                 // Gains granted through SkillReward get no weapon transfer.
                 float weaponTransfer = SkillReward.Granting ? 1f : WeaponTransfer(__instance, skillType);
-                if (xpDepth == 1 && summonXpDepth == 0) Expedition.ObserveXp(biomeBarrier);
-                float catchUp = Plugin.XpCatchUpBonus.Value <= 0f || challengeTier <= 1 ? 1f
-                    : (float)ExperienceMath.CatchUp(challengeTier, RawLevel(__instance, skillType),
+                if (xpDepth == 1 && summonXpDepth == 0) Expedition.ObserveXp(locationTier);
+                float catchUp = Plugin.XpCatchUpBonus.Value <= 0f || catchUpTier <= 1 ? 1f
+                    : (float)ExperienceMath.CatchUp(catchUpTier, RawLevel(__instance, skillType),
                         Plugin.XpCatchUpBonus.Value, Plugin.XpCatchUpBase.Value, Plugin.XpCatchUpPerTier.Value);
                 // Catch-up and weapon transfer do not stack; only the larger one's part above 1 is
                 // added. Catch-up 1.3 and transfer 1.2 add 0.3.
                 float bestParallel = Math.Max(catchUp, weaponTransfer) - 1f;
-                float progressAndBiome = (float)ExperienceMath.BiomeAndProgress(biomeBarrier, ProgressTier(p),
+                float progressAndBiome = (float)ExperienceMath.BiomeAndProgress(locationTier, ProgressTier(p),
                     Plugin.XpProgressionStrength.Value, Plugin.XpProgressShare.Value / 100d);
                 // Reward grants keep only XpRewardLocationShare percent of the location bonus; 1.6
                 // with share 50 becomes 1.3.
@@ -607,7 +607,7 @@ namespace MellaTor
                 // HitXp sums over the swing's hits, so a swing striking two creatures roughly
                 // doubles the weapon gain.
                 if (guaranteedReward && c.HitXp > 0f) factor *= c.HitXp;
-                AldrDiagnostics.Skill(skillType, score, factor, p);
+                AldrDiagnostics.Skill(skillType, originalFactor, factor, p);
             }
             private static Exception Finalizer(Exception __exception, bool __state)
             { if (__state && xpDepth > 0) xpDepth--; return __exception; }

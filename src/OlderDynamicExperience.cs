@@ -47,7 +47,7 @@ namespace MellaTor {
  /// The challenge tier is one below progress, and never below 1.
  /// </summary>
  private static int ChallengeTier(Player player) => Math.Max(1, ProgressTier(player) - 1);
- internal static int PlayerTierOf(Player player) => player ? ChallengeTier(player) : 1;
+ internal static int ChallengeTierOf(Player player) => player ? ChallengeTier(player) : 1;
  internal static int CatchUpTierOf(Player player) => player ? PlayerTier(player) : 1;
  internal static void ResetWorld()
  {
