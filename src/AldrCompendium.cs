@@ -224,7 +224,7 @@ namespace MellaTor
                 string weaponName = Localization.instance != null ? Localization.instance.Localize("$skill_" + weapon.ToString().ToLowerInvariant()) : weapon.ToString();
                 // Example: weapon level 60 with a 50% share gives a threshold of 30. The value is
                 // floored, so 61 still gives 30.
-                string threshold = Num(Math.Floor((double)(weaponLevel * Plugin.XpTransferShare.Value / 100f)), 0);
+                string threshold = Num(Math.Floor(weaponLevel * Plugin.XpTransferShare.Value / 100f), 0);
                 string maxBonus = Num(Plugin.XpWeaponTransfer.Value, 0);
                 text.Append("XP bonus for combat skills below ").Append(threshold).Append(": ").Append(Value("<" + maxBonus + "%")).AppendLine(Sub(maxBonus + "% x (" + threshold + " - skill) / " + threshold + "; " + Num(Plugin.XpTransferShare.Value, 0) + "% of " + weaponName + " " + Num(Math.Floor(weaponLevel), 0) + "; the larger of these two applies"));
             }
@@ -233,7 +233,7 @@ namespace MellaTor
                 text.AppendLine();
                 text.Append("Starred enemy bonus: ").Append(Value("+" + Num(Plugin.XpStarBonus.Value, 1) + "% per star")).AppendLine(Sub("combat XP"));
                 // Example: RaidBonus 25 prints x1.25.
-                if (Plugin.RaidBonus.Value > 0f) text.Append("Combat XP bonus during raids: ").Append(Value("x" + Num((double)(1f + Plugin.RaidBonus.Value / 100f), 2))).AppendLine(Sub("against raiders, multiplies all other XP bonuses"));
+                if (Plugin.RaidBonus.Value > 0f) text.Append("Combat XP bonus during raids: ").Append(Value("x" + Num(1f + Plugin.RaidBonus.Value / 100f, 2))).AppendLine(Sub("against raiders, multiplies all other XP bonuses"));
             }
             if (SleepBonus.Enabled)
             {

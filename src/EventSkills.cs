@@ -8,8 +8,7 @@ namespace MellaTor
     internal static class EventSkills
     {
         /// <summary>
-        /// The shield's owner is read from the base StatusEffect field, hence the cast before the
-        /// call.
+        /// The shield's owner is read from the base StatusEffect field.
         /// </summary>
         private static readonly AccessTools.FieldRef<StatusEffect, Character> ShieldCharacter = AccessTools.FieldRefAccess<StatusEffect, Character>("m_character");
         private static readonly AccessTools.FieldRef<SE_Shield, float> ShieldDamage = AccessTools.FieldRefAccess<SE_Shield, float>("m_damage");
@@ -23,7 +22,7 @@ namespace MellaTor
                 // pay out.
                 if (__instance == null || hit == null || attacker == null || __instance.m_levelUpSkillOnBreak != Skills.SkillType.BloodMagic || Plugin.Enabled == null || !Plugin.Enabled.Value || !Plugin.XpEnabled.Value || !Plugin.Rewards.Value || attacker.IsBoss() || attacker.IsTamed() || attacker.IsPlayer()) return;
                 var ai = attacker.GetBaseAI(); if (ai == null) return;
-                var player = ShieldCharacter((StatusEffect)__instance) as Player;
+                var player = ShieldCharacter(__instance) as Player;
                 if (!player || player != Player.m_localPlayer || !ai.IsEnemy(player)) return;
                 // Capacity grows with world level; at 0 or below the reward would divide by zero,
                 // so it stops.

@@ -106,10 +106,10 @@ namespace MellaTor
                 float damage = hit.GetTotalPhysicalDamage() + hit.GetTotalElementalDamage();
                 if (damage <= 0f) return false;
                 float basePool = WearFromHit(damage, __instance.GetMaxHealth(), Plugin.ArmorWear.Value * Strength(), Plugin.ArmorWearCap.Value);
-                ItemDrop.ItemData chest = Chest((Humanoid)__instance);
-                ItemDrop.ItemData leg = Legs((Humanoid)__instance);
-                ItemDrop.ItemData helmet = Helmet((Humanoid)__instance);
-                ItemDrop.ItemData cape = Cape((Humanoid)__instance);
+                ItemDrop.ItemData chest = Chest(__instance);
+                ItemDrop.ItemData leg = Legs(__instance);
+                ItemDrop.ItemData helmet = Helmet(__instance);
+                ItemDrop.ItemData cape = Cape(__instance);
                 // Each wearing piece gets a random 0.75-1.25 weight and a matching share of the
                 // pool.
                 float chestW = Wears(chest) ? UnityEngine.Random.Range(0.75f, 1.25f) : 0f;
@@ -147,7 +147,7 @@ namespace MellaTor
                 if (!Wears(item)) return;
                 __state.Item = item; __state.Before = item.m_durability;
                 __state.Incoming = hit.GetTotalBlockableDamage();
-                __state.MaxHealth = ((Character)__instance).GetMaxHealth();
+                __state.MaxHealth = __instance.GetMaxHealth();
             }
             static void Postfix(BlockState __state)
             {
