@@ -83,7 +83,7 @@ namespace MellaTor
             if (native >= 0) { return native; }
             if (prefab == null || prefab.GetComponent<Character>() == null || prefab.GetComponent<BaseAI>() == null) { return -1; }
             int count = 0, found = -1;
-            for (int tier = 0; tier < 8; tier++)
+            for (int tier = 0; tier < ProgressionMath.BiomeCount; tier++)
             {
                 Heightmap.Biome bit = TierBiome(tier);
                 if ((spawnBiome & bit) != 0) { count++; found = tier; }

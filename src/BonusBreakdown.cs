@@ -26,7 +26,7 @@ namespace MellaTor
         {
             List<Portion> parts = new List<Portion>();
             // Expects exactly 8 tiers; any other input returns an empty list.
-            if (defeated == null || defeated.Length != 8 || tier < 0 || tier >= defeated.Length || baseBonus <= 0.0)
+            if (defeated == null || defeated.Length != ProgressionMath.BiomeCount || tier < 0 || tier >= defeated.Length || baseBonus <= 0.0)
                 return parts;
             laterFraction = Math.Max(0.0, Math.Min(1.0, laterFraction));
             skippedFraction = Math.Max(0.0, Math.Min(1.0, skippedFraction));
@@ -52,7 +52,7 @@ namespace MellaTor
             double perLater, double skippedFraction, double laterFraction)
         {
             List<Portion> parts = new List<Portion>();
-            if (defeated == null || defeated.Length != 8 || tier < 0 || tier >= defeated.Length)
+            if (defeated == null || defeated.Length != ProgressionMath.BiomeCount || tier < 0 || tier >= defeated.Length)
                 return parts;
             bool ownDefeated = defeated[tier];
             if (ownDefeated && ownBonus > 0.0)

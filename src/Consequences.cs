@@ -154,7 +154,7 @@ namespace MellaTor
         /// </summary>
         internal static int Extra(int tier, Vector3? location = null)
         {
-            if (!StarRules.Enabled || !Plugin.StarLimits.Value || tier < 0 || tier >= 8)
+            if (!StarRules.Enabled || !Plugin.StarLimits.Value || tier < 0 || tier >= ProgressionMath.BiomeCount)
             {
                 return 0;
             }

@@ -24,7 +24,7 @@ namespace MellaTor
 
         private static int LowestBiome(Heightmap.Biome mask)
         {
-            for (int tier = 0; tier < 8; tier++)
+            for (int tier = 0; tier < ProgressionMath.BiomeCount; tier++)
                 if ((mask & BiomeCatalog.TierBiome(tier)) != Heightmap.Biome.None) { return tier; }
             return -1;
         }

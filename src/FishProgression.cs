@@ -44,7 +44,7 @@ namespace MellaTor
             // matches no tier and gives -1.
             int single = -1;
             Heightmap.Biome seen = 0;
-            for (int tier = 0; tier < 8; tier++)
+            for (int tier = 0; tier < ProgressionMath.BiomeCount; tier++)
             {
                 Heightmap.Biome b = BiomeCatalog.TierBiome(tier);
                 seen |= b;

@@ -208,7 +208,7 @@ namespace MellaTor
             int home = HomeTier(resource);
             // Empty when the resource has no home tier, does not grow in sourceBiome, or the boss
             // array is not exactly eight entries.
-            if (home < 0 || !ExistsIn(resource, sourceBiome) || defeated == null || defeated.Length != 8) return parts;
+            if (home < 0 || !ExistsIn(resource, sourceBiome) || defeated == null || defeated.Length != ProgressionMath.BiomeCount) return parts;
 
             parts.AddRange(BonusBreakdown.ForBiome(home, defeated, ownBase, laterFraction, skippedFraction));
             // Second-source premiums.
@@ -219,13 +219,13 @@ namespace MellaTor
                 // laterFraction 0.5 give 10 at tier 2, 5 at tier 3 and 2.5 at tier 4. The exponent
                 // follows the tier, so an undefeated boss still advances the decay.
                 AddPremium(parts, defeated, 1, swampThistleElderPremium);
-                for (int tier = 2; tier < 8; tier++)
+                for (int tier = 2; tier < ProgressionMath.BiomeCount; tier++)
                     AddPremium(parts, defeated, tier, swampThistleBonemassPremium * Math.Pow(Math.Max(0, Math.Min(1, laterFraction)), tier-2));
             }
             else if (resource == WildResource.Mushroom && sourceBiome == 1)
             {
                 // Black forest mushrooms use the same decay, counted from tier 1.
-                for (int tier = 1; tier < 8; tier++)
+                for (int tier = 1; tier < ProgressionMath.BiomeCount; tier++)
                     AddPremium(parts, defeated, tier, blackForestMushroomPremium * Math.Pow(Math.Max(0, Math.Min(1, laterFraction)), tier - 1));
             }
             // Home-tier parts and premiums can name the same boss, and merging sums them into one
@@ -267,7 +267,7 @@ namespace MellaTor
         {
             System.Collections.Generic.List<BonusBreakdown.Portion> parts = new System.Collections.Generic.List<BonusBreakdown.Portion>();
             int home = HomeTier(resource);
-            if (home < 0 || perLaterBoss <= 0 || !ExistsIn(resource, sourceBiome) || defeated == null || defeated.Length != 8) return parts;
+            if (home < 0 || perLaterBoss <= 0 || !ExistsIn(resource, sourceBiome) || defeated == null || defeated.Length != ProgressionMath.BiomeCount) return parts;
 
             // An undefeated home boss scales the starting share by skippedFraction, clamped to
             // 0-1.

@@ -34,17 +34,17 @@ namespace MellaTor
         {
             List<BonusBreakdown.Portion> parts = new List<BonusBreakdown.Portion>();
             // killed is indexed by boss tier 0-7, so any other length yields no parts.
-            if (killed == null || killed.Length != 8 || s == null) return parts;
+            if (killed == null || killed.Length != ProgressionMath.BiomeCount || s == null) return parts;
             switch (resource)
             {
                 case GlobalResource.Wood:
                     Add(parts, killed, 0, s.EikthyrWood); Add(parts, killed, 1, s.ElderWood);
                     // Each defeated tier from 2 to 7 adds LaterWood. With all eight defeated at
                     // the defaults, wood gets 10 + 10 + 6 × 5 = 50.
-                    for (int i = 2; i < 8; i++) Add(parts, killed, i, s.LaterWood); break;
+                    for (int i = 2; i < ProgressionMath.BiomeCount; i++) Add(parts, killed, i, s.LaterWood); break;
                 case GlobalResource.Stone:
                     Add(parts, killed, 1, s.ElderStone);
-                    for (int i = 2; i < 8; i++) Add(parts, killed, i, s.LaterStone); break;
+                    for (int i = 2; i < ProgressionMath.BiomeCount; i++) Add(parts, killed, i, s.LaterStone); break;
                 case GlobalResource.CoreWood: Add(parts, killed, 1, s.ElderCoreWood); break;
                 case GlobalResource.FineWood: Add(parts, killed, 1, s.ElderFineWood); Add(parts, killed, 4, s.YagluthFineWood); break;
                 case GlobalResource.Ashwood: Add(parts, killed, 6, s.FaderAshwood); break;

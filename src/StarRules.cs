@@ -16,7 +16,7 @@ namespace MellaTor
         internal static float Adjust(float chance, float originalBase, int biome)
         {
             // Out-of-range tiers and the disabled state return the game's chance unchanged.
-            if (!Enabled || biome < 0 || biome >= 8) return chance;
+            if (!Enabled || biome < 0 || biome >= ProgressionMath.BiomeCount) return chance;
             float added = WorldProgress.GetBonus(biome, Plugin.StarBonus.Value, ActiveSpawnPoint);
             float adjusted = (float)ProgressionMath.StarChance(chance, originalBase, added, Plugin.StarCap.Value);
             if (AldrDiagnostics.Active)

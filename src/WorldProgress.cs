@@ -17,7 +17,7 @@ internal static class WorldProgress {
     /// The one array that every ReadKeys call returns and later overwrites, so a caller that keeps
     /// it will see it change.
     /// </summary>
-    static bool[] cached = new bool[8];
+    static bool[] cached = new bool[ProgressionMath.BiomeCount];
     static float cachedAt = -999f;
     static ZoneSystem cachedZone;
     static Player cachedPlayer;
@@ -56,7 +56,7 @@ internal static class WorldProgress {
     internal static float GetBonus(int biome, float ownBonus, Vector3? location = null) {
         // The uint cast turns a negative biome into a very large value, so one check rejects
         // anything outside 0 to 7.
-        if (!Plugin.On || (uint)biome >= 8) return 0f;
+        if (!Plugin.On || (uint)biome >= ProgressionMath.BiomeCount) return 0f;
         return (float)ProgressionMath.Bonus(biome, ReadKeys(location), ownBonus,
             Plugin.LaterFactor.Value / 100f, Plugin.SkippedFactor.Value / 100f);
     }
