@@ -16,7 +16,7 @@ namespace MellaTor
     {
         private static readonly object Sync = new object();
         private static readonly Dictionary<string, int> Counts = new Dictionary<string, int>();
-        private static readonly Dictionary<string, int> Skills = new Dictionary<string, int>();
+        private static readonly Dictionary<string, int> SkillCounts = new Dictionary<string, int>();
         private static StreamWriter output;
         private static ManualLogSource logger;
         internal static string FilePath { get; private set; }
@@ -100,7 +100,7 @@ namespace MellaTor
             int seen;
             lock (Sync)
             {
-                Skills.TryGetValue(key, out seen); Skills[key] = seen = seen + 1;
+                SkillCounts.TryGetValue(key, out seen); SkillCounts[key] = seen = seen + 1;
             }
             // Logs the first three, the tenth and every fiftieth event per skill type.
             if (seen <= 3 || seen == 10 || seen % 50 == 0)
@@ -149,7 +149,7 @@ namespace MellaTor
             if (!Active) return;
             // The counters are joined under the lock because samples may still be arriving.
             string counters = ""; lock (Sync) foreach (KeyValuePair<string, int> item in Counts) counters += (counters.Length > 0 ? ", " : "") + item.Key + "=" + item.Value;
-            Log("SUMMARY", reason + " XP_skill_types_seen=" + Skills.Count + " events={" + counters + "} unobserved mechanics remain UNTESTED");
+            Log("SUMMARY", reason + " XP_skill_types_seen=" + SkillCounts.Count + " events={" + counters + "} unobserved mechanics remain UNTESTED");
             Flush();
         }
 

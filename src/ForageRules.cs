@@ -271,8 +271,8 @@ namespace MellaTor
 
             // An undefeated home boss scales the starting share by skippedFraction, clamped to
             // 0-1.
-            double naiveTaken = defeated[home] ? 1.0 : Math.Max(0, Math.Min(1, skippedFraction));
-            double share = perLaterBoss * naiveTaken;
+            double startScale = defeated[home] ? 1.0 : Math.Max(0, Math.Min(1, skippedFraction));
+            double share = perLaterBoss * startScale;
             double stepped = Math.Max(0, Math.Min(1, laterFraction));
             for (int t = home + 1; t < defeated.Length; t++)
             {

@@ -19,7 +19,7 @@ internal static class AldrDiagnostics
     private static StreamWriter output;
     private static ManualLogSource logger;
     private static readonly Dictionary<string, int> Counts = new();
-    private static readonly Dictionary<string, int> Skills = new();
+    private static readonly Dictionary<string, int> SkillCounts = new();
 
     internal static string FilePath { get; private set; }
     internal static bool Active => Plugin.Diagnostics != null && Plugin.Diagnostics.Value;
@@ -99,8 +99,8 @@ internal static class AldrDiagnostics
         int total;
         lock (Sync)
         {
-            Skills.TryGetValue(name, out total);
-            Skills[name] = total = total + 1;
+            SkillCounts.TryGetValue(name, out total);
+            SkillCounts[name] = total = total + 1;
         }
         // Skill events are logged at counts 1-3, 10, then every fiftieth.
         if (total <= 3 || total == 10 || total % 50 == 0)
@@ -170,8 +170,8 @@ internal static class AldrDiagnostics
             // Only sampled categories are counted; Log calls made directly are not included.
             foreach (var entry in Counts) seen += (seen.Length > 0 ? ", " : "") + entry.Key + "=" + entry.Value;
         }
-        // The Skills count is read outside the lock.
-        Log("SUMMARY", reason + " XP_skill_types_seen=" + Skills.Count + " events={" + seen + "} unobserved mechanics remain UNTESTED");
+        // SkillCounts is read outside the lock.
+        Log("SUMMARY", reason + " XP_skill_types_seen=" + SkillCounts.Count + " events={" + seen + "} unobserved mechanics remain UNTESTED");
         Flush();
     }
 

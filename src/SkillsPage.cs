@@ -24,9 +24,9 @@ internal static class SkillsPage
     {
         // Both out values are fractions, so the sum is scaled by 100 to become a percent before
         // the expedition percent is added.
-        DynamicExperience.BiomeXpHere(p, out double current, out double max);
+        DynamicExperience.BiomeXpHere(p, out double location, out double history);
 
-        return (current + max) * 100d + Expedition.ActivePercent;
+        return (location + history) * 100d + Expedition.ActivePercent;
     }
 
     // Percent bonus to show for a skill: the larger of the catch-up and

@@ -158,7 +158,7 @@ namespace MellaTor {
                 float banked = factor;
                 // How much more the accumulator moved per unit of factor than the step alone predicts, measured
                 // between raises.
-                float postfixCharge = 1f;
+                float gainRatio = 1f;
                 for (int n = 0; banked > 0.00001f && n < 300; n++) {
                     // With no readable state for the skill, or at level 100 and above, the rest is
                     // paid in one call.
@@ -169,9 +169,9 @@ namespace MellaTor {
                     float step = state.m_info.m_increseStep * Game.m_skillGainRate;
                     if (step <= 0f) { skills.RaiseSkill(type, banked); return; }
                     // Factor that would fill the accumulator to this formula's next-level
-                    // threshold. Example: level 10, accumulator 5, step 1 and charge 1 give 11^1.5
-                    // * 0.5 + 0.5 ≈ 18.74, so raise ≈ 13.74 and the first grant ≈ 6.87.
-                    float raise = (Mathf.Pow(Mathf.Floor(state.m_level + 1f), 1.5f) * 0.5f + 0.5f - state.m_accumulator) / (step * postfixCharge);
+                    // threshold. Example: level 10, accumulator 5, step 1 and gain ratio 1 give
+                    // 11^1.5 * 0.5 + 0.5 ≈ 18.74, so raise ≈ 13.74 and the first grant ≈ 6.87.
+                    float raise = (Mathf.Pow(Mathf.Floor(state.m_level + 1f), 1.5f) * 0.5f + 0.5f - state.m_accumulator) / (step * gainRatio);
                     float grant = Mathf.Min(banked, Mathf.Max(0.0001f, n == 0 ? raise * 0.5f : raise));
                     float before = state.m_level, accumulator = state.m_accumulator;
                     skills.RaiseSkill(type, grant);
@@ -179,7 +179,7 @@ namespace MellaTor {
                     // Measured only when the level stayed the same and the accumulator grew. The
                     // ratio of actual growth to step * grant is held at 0.01 or above.
                     if (state.m_level == before && state.m_accumulator > accumulator)
-                        postfixCharge = Mathf.Max(0.01f, (state.m_accumulator - accumulator) / (step * grant));
+                        gainRatio = Mathf.Max(0.01f, (state.m_accumulator - accumulator) / (step * grant));
                 }
             } finally {
                 granting = wasGranting;
