@@ -627,34 +627,34 @@ namespace MellaTor
         private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             // A method that is not found is skipped, so the remaining methods are still patched.
-            System.Reflection.MethodBase m1 = AccessTools.Method(typeof(MineRock5), "DamageArea");
-            if (m1 != null)
+            System.Reflection.MethodBase damageArea = AccessTools.Method(typeof(MineRock5), "DamageArea");
+            if (damageArea != null)
             {
-                yield return m1;
+                yield return damageArea;
             }
 
-            System.Reflection.MethodBase m2 = AccessTools.Method(typeof(MineRock), "RPC_Hit");
-            if (m2 != null)
+            System.Reflection.MethodBase rockHit = AccessTools.Method(typeof(MineRock), "RPC_Hit");
+            if (rockHit != null)
             {
-                yield return m2;
+                yield return rockHit;
             }
 
-            System.Reflection.MethodBase m3 = AccessTools.Method(typeof(TreeBase), "RPC_Damage");
-            if (m3 != null)
+            System.Reflection.MethodBase treeDamage = AccessTools.Method(typeof(TreeBase), "RPC_Damage");
+            if (treeDamage != null)
             {
-                yield return m3;
+                yield return treeDamage;
             }
 
-            System.Reflection.MethodBase m4 = AccessTools.Method(typeof(TreeLog), "Destroy");
-            if (m4 != null)
+            System.Reflection.MethodBase logDestroy = AccessTools.Method(typeof(TreeLog), "Destroy");
+            if (logDestroy != null)
             {
-                yield return m4;
+                yield return logDestroy;
             }
 
-            System.Reflection.MethodBase m5 = AccessTools.Method(typeof(DropOnDestroyed), "OnDestroyed");
-            if (m5 != null)
+            System.Reflection.MethodBase onDestroyed = AccessTools.Method(typeof(DropOnDestroyed), "OnDestroyed");
+            if (onDestroyed != null)
             {
-                yield return m5;
+                yield return onDestroyed;
             }
         }
 
